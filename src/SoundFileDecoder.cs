@@ -59,7 +59,7 @@ namespace LyricsTTE
         public PCMData Decode(String filename)
         {
             // 先ほどのプラグインで開けなかったら全プラグインからチェックをかける
-            if (!CurrentPlugin.dOpenFile.Invoke(filename))
+            if (CurrentPlugin == null || !CurrentPlugin.dOpenFile.Invoke(filename))
             {
                 CurrentPlugin = null;
 

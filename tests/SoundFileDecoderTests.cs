@@ -106,6 +106,9 @@ namespace Tests
             Assert.Equal(2, pcm.channel);
             Assert.Equal(32, pcm.sampleLength);
             Assert.Equal(data, pcm.data);
+            // With no plugin chosen, Decode tries every plugin.
+            Assert.False(decoder.TestFile(TextFile));
+            Assert.Equal(data, decoder.Decode(wav).data);
         }
 
         [Fact]
